@@ -7,6 +7,16 @@ using System.Threading.Tasks;
 
 namespace LorraRex
 {
+    internal interface IRefreshCandidate
+    {
+        void RefreshCandidateNeedsRefresh(RefreshCandidate refreshCandidate);
+    }
+
+    public interface IRefresher
+    {
+        void RefresherNeedsRefresh(Refresher refresher, string path);
+    }
+
     internal class RefreshCandidate
     {
         private const double WATCHDOG_TIMEOUT = 500.0; //in milliseconds

@@ -262,5 +262,7 @@ namespace LorraRex
         }
     }
 
-
+    public delegate bool RunLevelAction();
+    public delegate void RunLevelChangedAction(uint runLevel, bool changed);
+    public delegate void CurrentRunLevelAction(uint runLevel);
 }

@@ -129,7 +129,7 @@ namespace LorraRex
                     }
 
                     var decodedQuery = HttpUtility.ParseQueryString(remain.Substring(queryBeginPos + 1, length));
-                    Query = ToQueryString(decodedQuery);
+                    Queries = decodedQuery;
                 }
             }
             catch (Exception ex)
