@@ -115,9 +115,12 @@ namespace LorraRex
 
                 result = this.signal.WaitOne(TimeSpan.FromMilliseconds((double)timeoutMs));
 
-                lock (this.countLock)
+                if (result)
                 {
-                    this.count = 0U;
+                    lock (this.countLock)
+                    {
+                        this.count = 0U;
+                    }
                 }
             }
             catch (Exception)
@@ -140,9 +143,12 @@ namespace LorraRex
             {
                 result = this.signal.WaitOne(timeout);
 
-                lock (this.countLock)
+                if (result)
                 {
-                    this.count = 0U;
+                    lock (this.countLock)
+                    {
+                        this.count = 0U;
+                    }
                 }
             }
             catch (Exception)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace LorraRex
@@ -99,7 +100,7 @@ namespace LorraRex
                         if (key.Equals(IS_DIRECTORY_KEY))
                         {
                             bool directory = Convert.ToInt32(queries[key]) != 0;
-                            if (!"/".Equals(ResourcePath) && directory && !ResourcePath.EndsWith("/"))
+                            if (!"/".Equals(ResourcePath) && directory && ResourcePath?.EndsWith("/") != true)
                             {
                                 ResourcePath += "/";
                             }
@@ -117,8 +118,8 @@ namespace LorraRex
                             var tokens = queries[key].Split('|');
                             if (tokens.Count() == 3)
                             {
-                                double width = Convert.ToDouble(tokens[0]);
-                                double height = Convert.ToDouble(tokens[1]);
+                                double width = Convert.ToDouble(tokens[0], CultureInfo.InvariantCulture);
+                                double height = Convert.ToDouble(tokens[1], CultureInfo.InvariantCulture);
                                 ImageSize = new CGSize((float)width, (float)height);
                                 ImageMode = (ImageModeType)Convert.ToUInt32(tokens[2]);
                             }
@@ -141,11 +142,11 @@ namespace LorraRex
                         }
                         else if (key.Equals(CREATION_DATE_KEY))
                         {
-                            CreationDate = Utils.DateTimeFromReferenceTimestamp(Convert.ToDouble(queries[key]));
+                            CreationDate = Utils.DateTimeFromReferenceTimestamp(Convert.ToDouble(queries[key], CultureInfo.InvariantCulture));
                         }
                         else if (key.Equals(MODIFICATION_DATE_KEY))
                         {
-                            ModificationDate = Utils.DateTimeFromReferenceTimestamp(Convert.ToDouble(queries[key]));
+                            ModificationDate = Utils.DateTimeFromReferenceTimestamp(Convert.ToDouble(queries[key], CultureInfo.InvariantCulture));
                         }
                         else if (key.Equals(THUMBNAIL_REQUEST_KEY))
                         {
@@ -198,12 +199,13 @@ namespace LorraRex
                     // from isDirectory=path, so the otherside understands what we meant
                     //
                     bool directoryPath = false;
-                    if (ResourcePath.EndsWith("/"))
+                    string resourcePath = ResourcePath;
+                    if (resourcePath.EndsWith("/"))
                     {
                         directoryPath = true;
-                        ResourcePath = ResourcePath.PathByTrimmingTrailingSlash();
+                        resourcePath = resourcePath.PathByTrimmingTrailingSlash();
                     }
-                    url.Path = ResourcePath;
+                    url.Path = resourcePath;
                     if (directoryPath && string.IsNullOrEmpty(ResourcePath))
                     {
                         ResourcePath = "/";
@@ -224,12 +226,12 @@ namespace LorraRex
                     if (CreationDate.Ticks != 0)
                     {
                         double timestamp = Utils.TimestampFromReferenceDate(CreationDate);
-                        queries.Add(CREATION_DATE_KEY, timestamp.ToString());
+                        queries.Add(CREATION_DATE_KEY, timestamp.ToString(CultureInfo.InvariantCulture));
                     }
                     if (ModificationDate.Ticks != 0)
                     {
                         double timestamp = Utils.TimestampFromReferenceDate(ModificationDate);
-                        queries.Add(MODIFICATION_DATE_KEY, timestamp.ToString());
+                        queries.Add(MODIFICATION_DATE_KEY, timestamp.ToString(CultureInfo.InvariantCulture));
                     }
                     if (FileSize > 0)
                     {
@@ -245,7 +247,7 @@ namespace LorraRex
                     }
                     if (Permission > 0)
                     {
-                        queries.Add(PERMISSION_KEY, Permission.ToString());
+                        queries.Add(PERMISSION_KEY, Convert.ToUInt32(Permission).ToString());
                     }
                     if (!string.IsNullOrEmpty(UpdatedResourcePath))
                     {
@@ -253,7 +255,7 @@ namespace LorraRex
                     }
                     if (ImageSize.Width > 0 && ImageSize.Height > 0)
                     {
-                        var imageQuery = string.Format("{0}|{1}|{2}", ImageSize.Width, ImageSize.Height, Convert.ToUInt32(ImageMode));
+                        var imageQuery = string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2}", ImageSize.Width, ImageSize.Height, Convert.ToUInt32(ImageMode));
                         queries.Add(IMAGE_QUERY_KEY, imageQuery);
                     }
                     // these are flags, add them regardless of their values

@@ -151,7 +151,12 @@ namespace LorraRex
                 var infos = new Dictionary<ReachabilityType, NetworkInfo>();
                 lock (syncLock)
                 {
-                    var interfaces = ReachableNetworkInterfaces();
+                    // keep what is stored below: the last up interface of each LAN/WiFi type
+                    var interfaces = ReachableNetworkInterfaces()
+                        .GroupBy(iface => ReachabilityFromInterfaceType(iface.NetworkInterfaceType))
+                        .Where(group => group.Key == ReachabilityType.Lan || group.Key == ReachabilityType.WiFi)
+                        .Select(group => group.Last())
+                        .ToList();
                     var existingInterfaces = new List<NetworkInterface>(currentReachableInterfaces.Values);
 
                     if (ReachabilityHasChanged(existingInterfaces, interfaces))

@@ -110,6 +110,10 @@ namespace LorraRex
                     {
                         length = queryBeginPos - pathBeginPos;
                     }
+                    else if (fragmentBeginPos != -1)
+                    {
+                        length = fragmentBeginPos - pathBeginPos;
+                    }
 
                     Path = remain.Substring(pathBeginPos, length);
                     // the path... we need to process each component separately.
@@ -185,7 +189,7 @@ namespace LorraRex
 
             var params1 = queries.AllKeys
                     .SelectMany(key => queries.GetValues(key), (key, value) => new { key, value })
-                    .Select(item => string.Format("{0}={1}", UrlDecode(item.key), UrlDecode(item.value)))
+                    .Select(item => string.Format("{0}={1}", UrlEncode(item.key), UrlEncode(item.value)))
                     .ToArray();
             return string.Join("&", params1);
         }

@@ -26,6 +26,8 @@ namespace LorraRex.Tests
 
             bigLock.AcquiredByVIP();
             Assert.False(bigLock.AcquiredByNonVIP(TimeSpan.FromMilliseconds(50)));
+            bigLock.ReleasedByVIP();
+            Assert.True(bigLock.AcquiredByNonVIP(TimeSpan.Zero));
         }
 
         [Fact]
@@ -34,7 +36,9 @@ namespace LorraRex.Tests
             var group = new DispatchGroup();
             group.Enter();
             Assert.False(group.Wait(0));
+            Assert.False(group.Wait(50));
             group.Leave();
+            Assert.True(group.Wait(0));
             Assert.True(group.Wait());
         }
     }

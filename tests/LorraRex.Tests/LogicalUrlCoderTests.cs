@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace LorraRex.Tests
@@ -24,6 +25,7 @@ namespace LorraRex.Tests
             var url = coder.Url;
             Assert.Equal("/Docs", url.Path);
             Assert.Equal("599627045", url.Queries["creationDate"]);
+            Assert.Equal(url.ToString(), coder.Url.ToString());
 
             var decoded = new LogicalUrlCoder(new Url(url.ToString()));
             Assert.Equal("42", decoded.Identifier);
@@ -42,6 +44,39 @@ namespace LorraRex.Tests
             Assert.False(decoded.PushedItem);
             Assert.Contains("resourcePath: /Docs/", decoded.ToString());
             Assert.Contains("permission: 7", decoded.ToString());
+
+            var root = new LogicalUrlCoder { Hostname = "my-pc", ResourcePath = "/", ThumbnailRequest = true };
+            var decodedRoot = new LogicalUrlCoder(new Url(root.Url.ToString()));
+            Assert.Equal("/", decodedRoot.ResourcePath);
+            Assert.True(decodedRoot.ThumbnailRequest);
+        }
+
+        [Fact]
+        public void TimestampsAndImageSizeDoNotDependOnTheCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var coder = new LogicalUrlCoder
+                {
+                    Hostname = "my-pc",
+                    ResourcePath = "/a.png",
+                    ModificationDate = new DateTime(2020, 1, 2, 3, 4, 5, 500, DateTimeKind.Utc),
+                    ImageSize = new CGSize(640.5f, 480)
+                };
+
+                var url = coder.Url;
+                Assert.Equal("599627045.5", url.Queries["modificationDate"]);
+                Assert.Equal("640.5|480|0", url.Queries["imageQuery"]);
+                var decoded = new LogicalUrlCoder(new Url(url.ToString()));
+                Assert.Equal(coder.ModificationDate, decoded.ModificationDate);
+                Assert.Equal(640.5f, decoded.ImageSize.Width);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

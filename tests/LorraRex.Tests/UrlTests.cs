@@ -7,15 +7,16 @@ namespace LorraRex.Tests
         [Fact]
         public void ParsesAndBuildsBackEscaped()
         {
-            var url = new Url("http://user@example.com:8080/a%20b/c?x=1&y=two%20words#top");
+            var url = new Url("http://user@example.com:8080/a%20b/c?x=1&y=two%20words%26more#top");
 
             Assert.Equal("http", url.Scheme);
             Assert.Equal("example.com", url.Host);
             Assert.Equal(8080, url.Port);
             Assert.Equal("/a b/c", url.Path);
-            Assert.Equal("two words", url.Queries["y"]);
-            Assert.Equal("x=1&y=two words", url.Query);
-            Assert.Equal("http://example.com:8080/a%20b/c?x=1&y=two%20words", url.ToString());
+            Assert.Equal("two words&more", url.Queries["y"]);
+            Assert.Equal("x=1&y=two%20words%26more", url.Query);
+            Assert.Equal("http://example.com:8080/a%20b/c?x=1&y=two%20words%26more", url.ToString());
+            Assert.Equal("/a b/c", new Url("http://example.com/a%20b/c#top").Path);
         }
 
         [Fact]
