@@ -68,8 +68,6 @@ namespace LorraRex
 
                 string remain = urlString.Substring(schemeSeparatorPos + 3);
 
-                int substringBeginPos = 0;
-
                 // host
                 int pathBeginPos = remain.IndexOf('/');
                 int queryBeginPos = remain.IndexOf('?');
@@ -77,28 +75,27 @@ namespace LorraRex
 
                 int authorityEndPos = pathBeginPos != -1 ? pathBeginPos
                     : (queryBeginPos != -1 ? queryBeginPos : (fragmentBeginPos != -1 ? fragmentBeginPos : remain.Length));
-                string substring = remain.Substring(substringBeginPos, authorityEndPos);
-                string[] tmpArr1 = substring.Split('@');
+                string[] userInfoAndAuthority = remain.Substring(0, authorityEndPos).Split('@');
                 string authority = null;
-                if (tmpArr1.Count() == 1)
+                if (userInfoAndAuthority.Count() == 1)
                 {
-                    authority = tmpArr1[0];
+                    authority = userInfoAndAuthority[0];
                 }
-                else if (tmpArr1.Count() == 2)
+                else if (userInfoAndAuthority.Count() == 2)
                 {
-                    authority = tmpArr1[1];
+                    authority = userInfoAndAuthority[1];
                 }
                 if (!string.IsNullOrEmpty(authority))
                 {
-                    var tmpArr2 = authority.Split(':');
-                    if (tmpArr2.Count() == 2)
+                    var hostAndPort = authority.Split(':');
+                    if (hostAndPort.Count() == 2)
                     {
-                        Host = UrlDecode(tmpArr2[0]);
-                        Port = Convert.ToInt32(tmpArr2[1]);
+                        Host = UrlDecode(hostAndPort[0]);
+                        Port = Convert.ToInt32(hostAndPort[1]);
                     }
                     else
                     {
-                        Host = UrlDecode(tmpArr2[0]);
+                        Host = UrlDecode(hostAndPort[0]);
                     }
                 }
 
@@ -117,10 +114,10 @@ namespace LorraRex
 
                     Path = remain.Substring(pathBeginPos, length);
                     // the path... we need to process each component separately.
-                    var path = Path.Split('/')
-                        .Select(item => string.Format("{0}", UrlDecode(item)))
+                    var components = Path.Split('/')
+                        .Select(item => UrlDecode(item))
                         .ToArray();
-                    Path = string.Join("/", path);
+                    Path = string.Join("/", components);
                 }
 
                 // query
@@ -161,21 +158,20 @@ namespace LorraRex
                 var path = Path;
                 if (!path.StartsWith("/"))
                     path = "/" + path;
-                var tmp = path.Split('/')
-                    .Select(item => string.Format("{0}", UrlEncode(item)))
+                var components = path.Split('/')
+                    .Select(item => UrlEncode(item))
                     .ToArray();
-                urlString += string.Join("/", tmp);
+                urlString += string.Join("/", components);
             }
 
             var q = Queries;
             if (q != null)
             {
-                var params1 = q.AllKeys
+                var parameters = q.AllKeys
                     .SelectMany(key => q.GetValues(key), (key, value) => new { key, value })
                     .Select(item => string.Format("{0}={1}", UrlEncode(item.key), UrlEncode(item.value)))
                     .ToArray();
-                string q_ = "?" + string.Join("&", params1);
-                urlString += q_;
+                urlString += "?" + string.Join("&", parameters);
             }
 
             return urlString;
@@ -187,11 +183,11 @@ namespace LorraRex
             if (queries == null)
                 return string.Empty;
 
-            var params1 = queries.AllKeys
+            var parameters = queries.AllKeys
                     .SelectMany(key => queries.GetValues(key), (key, value) => new { key, value })
                     .Select(item => string.Format("{0}={1}", UrlEncode(item.key), UrlEncode(item.value)))
                     .ToArray();
-            return string.Join("&", params1);
+            return string.Join("&", parameters);
         }
 
         // MS advised to use Uri.EscapeDataString
