@@ -192,8 +192,7 @@ namespace LorraRex
                     {
                         infos.Set(ReachabilityType.None, EmptyNetworkInfo());
                     }
-                    var rea = new NetworkReachabilityChangedEventArgs(infos);
-                    OnNetworkReachabilityChanged(rea);
+                    OnNetworkReachabilityChanged(new NetworkReachabilityChangedEventArgs(infos));
                 }
             }), cancelToken.Token, TaskCreationOptions.None, queue);
         }

@@ -172,7 +172,7 @@ namespace LorraRex
 
         void IRefreshCandidate.RefreshCandidateNeedsRefresh(RefreshCandidate refreshCandidate)
         {
-            string path = string.Copy(refreshCandidate.Path);
+            string path = refreshCandidate.Path;
             Task.Factory.StartNew(new Action(() =>
             {
                 logger.Debug("will refresh directory at {0}", path);
