@@ -102,13 +102,13 @@ namespace LorraRex
             }
         }
 
-        public bool Wait(int timeoutMs = -1)
+        public bool Wait(int timeoutMs = Timeout.Infinite)
         {
             bool result = true;
 
             try
             {
-                if (timeoutMs == -1)
+                if (timeoutMs == Timeout.Infinite)
                     return this.signal.WaitOne();
                 else if (timeoutMs == 0)
                     return this.signal.WaitOne(0);
