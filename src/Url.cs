@@ -167,11 +167,7 @@ namespace LorraRex
             var q = Queries;
             if (q != null)
             {
-                var parameters = q.AllKeys
-                    .SelectMany(key => q.GetValues(key), (key, value) => new { key, value })
-                    .Select(item => string.Format("{0}={1}", UrlEncode(item.key), UrlEncode(item.value)))
-                    .ToArray();
-                urlString += "?" + string.Join("&", parameters);
+                urlString += "?" + ToQueryString(q);
             }
 
             return urlString;
