@@ -206,10 +206,6 @@ namespace LorraRex
                         resourcePath = resourcePath.PathByTrimmingTrailingSlash();
                     }
                     url.Path = resourcePath;
-                    if (directoryPath && string.IsNullOrEmpty(ResourcePath))
-                    {
-                        ResourcePath = "/";
-                    }
 
                     //
                     // Queries
